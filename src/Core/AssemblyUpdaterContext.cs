@@ -151,6 +151,8 @@ namespace AssemblyUpdater.Core
             var readerParameters = new ReaderParameters
             {
                 AssemblyResolver = resolver,
+                ReadWrite = mode == FileAccess.ReadWrite,
+                ThrowIfSymbolsAreNotMatching = false,
                 SymbolReaderProvider = CecilExtensions.SymbolReaderProviderFor(assemblyPath)
             };
 

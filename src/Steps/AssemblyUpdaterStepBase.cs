@@ -29,7 +29,7 @@ namespace AssemblyUpdater.Steps
         /// Records that an update is needed in both modes; in verify mode the action is skipped and
         /// the run is cancelled instead.
         /// </summary>
-        protected void ApplyUpdateIfNotInVerifyMode(Action action, bool requiresAnotherPass)
+        protected void ApplyUpdateIfNotInVerifyMode(Action action, bool requiresAnotherPass = false)
         {
             updateContext.RequireUpdate = true;
             if (updateContext.Mode == UpdaterMode.Apply)

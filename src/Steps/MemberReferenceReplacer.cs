@@ -356,7 +356,7 @@ namespace AssemblyUpdater.Steps
 
             // The reference is built from the configured name, parameters and return type, then
             // imported and resolved; null is returned when no matching definition exists.
-            var reference = new MethodReference(newName, originalMethod.ReturnType, resolvedTargetType);
+            var reference = new MethodReference(newName, originalMethod.ReturnType, resolvedTargetType) { HasThis = resolvedTargetType.Methods.Any(m => m.Name == newName && m.HasThis) };
             AddParametersToReference(reference, originalMethod, replacement, resolvedTargetType);
             SetReturnType(reference, replacement, resolvedTargetType, originalMethod);
 
@@ -383,7 +383,7 @@ namespace AssemblyUpdater.Steps
         {
             // Starts with a void return type because SetReturnType needs the generic parameters
             // added first to map a generic-parameter return onto them.
-            var reference = new MethodReference(newName, updateContext.Assembly.MainModule.TypeSystem.Void, resolvedTargetType);
+            var reference = new MethodReference(newName, updateContext.Assembly.MainModule.TypeSystem.Void, resolvedTargetType) { HasThis = resolvedTargetType.Methods.Any(m => m.Name == newName && m.HasThis) };
             AddGenericArgumentsTo(reference, replacement.Target.GenericArguments);
             SetReturnType(reference, replacement, resolvedTargetType, originalMethod);
 

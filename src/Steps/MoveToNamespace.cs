@@ -98,13 +98,13 @@ namespace AssemblyUpdater.Steps
                 return false;
             for (var i = 0; i < asGenPara.Constraints.Count; i++)
             {
-                var cons = asGenPara.Constraints[i];
+                var cons = asGenPara.Constraints[i].ConstraintType;
                 if (cons.MetadataToken != originalTypeReference.MetadataToken)
                 {
                     continue;
                 }
                 updateContext.Listener.Log(APIUpdater.Framework.Log.LogLevel.Info, "Type reference '{0}' replaced with '{1}' in generic constraint '{2}' of '{3}'.", originalTypeReference.FullName, updatedTypeReference.FullName, asGenPara.FullName, asGenPara.Owner);
-                asGenPara.Constraints[i] = updatedTypeReference;
+                asGenPara.Constraints[i].ConstraintType = updatedTypeReference;
             }
             // Claims the generic parameter site even when no constraint matched, stopping the
             // remaining handlers.
@@ -319,7 +319,7 @@ namespace AssemblyUpdater.Steps
             {
                 // Constraints are visited with the generic parameter as context so the constraint
                 // handler can patch them.
-                base.VisitTypeReference(constraint, context.GenericParameter(genericParameter));
+                base.VisitTypeReference(constraint.ConstraintType, context.GenericParameter(genericParameter));
             }
             visitedGenericParameterHashes.Pop();
         }

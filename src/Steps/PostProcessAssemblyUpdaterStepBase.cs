@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using APIUpdater.Framework;
-using APIUpdater.Framework.Interface;
 
 namespace AssemblyUpdater.Steps
 {

@@ -211,17 +211,17 @@ namespace AssemblyUpdater.Steps
         {
             for (var i = 0; i < genericParameter.Constraints.Count; i++)
             {
-                var localConfig = MatchingConfigurationFor(genericParameter.Constraints[i]);
+                var localConfig = MatchingConfigurationFor(genericParameter.Constraints[i].ConstraintType);
                 if (localConfig == null)
                     continue;
 
                 var currentIndex = i;
                 ApplyUpdateIfNotInVerifyMode(() =>
                 {
-                    var newConstraint = ApplyTypeReferenceUpdating(localConfig, genericParameter.Constraints[currentIndex]);
-                    updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' in generic constraint of '{2}'.", genericParameter.Constraints[currentIndex].FullName,
+                    var newConstraint = ApplyTypeReferenceUpdating(localConfig, genericParameter.Constraints[currentIndex].ConstraintType);
+                    updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' in generic constraint of '{2}'.", genericParameter.Constraints[currentIndex].ConstraintType.FullName,
                         newConstraint.FullName, genericParameter.Owner.HumanReadableName());
-                    genericParameter.Constraints[currentIndex] = newConstraint;
+                    genericParameter.Constraints[currentIndex].ConstraintType = newConstraint;
                 }, localConfig.ForceUpdateRound);
             }
         }

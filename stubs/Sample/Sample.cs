@@ -1,0 +1,88 @@
+// Sample user assembly, built against the stand-in API assembly (stubs/EngineApi): each method
+// uses one obsolete type or member of that API once. It is the input of the README run and of the
+// tests; once updated, each method returns what the member that replaced the obsolete one gives.
+using System;
+using UnityEngine;
+
+namespace Sample
+{
+    public static class Uses
+    {
+        public static string NamespaceMove()
+        {
+            return new UnityEngine.Legacy.Palette().GetType().FullName;
+        }
+
+        public static float AssemblyMove()
+        {
+            return new Collider().radius;
+        }
+
+        public static string TypeReplacement()
+        {
+            Icon icon = new Icon();
+            return icon.Name;
+        }
+
+        public static int MethodRename(GameObject gameObject)
+        {
+            return gameObject.Refresh();
+        }
+
+        public static string PropertyRename(GameObject gameObject)
+        {
+            return gameObject.Title;
+        }
+
+        public static int FieldRename(GameObject gameObject)
+        {
+            return gameObject.size;
+        }
+
+        public static bool EventRename(GameObject gameObject)
+        {
+            gameObject.Clicked += OnClicked;
+            return gameObject.HasPressedHandlers;
+        }
+
+        public static float InstanceToExtension(GameObject gameObject)
+        {
+            return gameObject.Scale(1.5f);
+        }
+
+        public static int Retarget(GameObject gameObject)
+        {
+            return gameObject.AttachTo(new Holder(), 2);
+        }
+
+        public static Rigidbody PropertyGetToGenericMethod(GameObject gameObject)
+        {
+            return gameObject.rigidbody;
+        }
+
+        public static Component StringToGenericMethod(GameObject gameObject)
+        {
+            return gameObject.AddComponent("Rigidbody");
+        }
+
+        public static int Removal(GameObject gameObject)
+        {
+            gameObject.Flush();
+            return 1;
+        }
+
+        public static long TypeChange(GameObject gameObject)
+        {
+            return gameObject.GetCount();
+        }
+
+        public static int SignatureChange(GameObject gameObject)
+        {
+            return gameObject.Configure(4, "unused", true);
+        }
+
+        private static void OnClicked(object sender, EventArgs args)
+        {
+        }
+    }
+}
