@@ -287,7 +287,7 @@ namespace AssemblyUpdater.Core
             // ".NETPortable,Version=v4.5,Profile=Profile7" becomes ".NETPortable\v4.5\".
             var frameworkVersion = System.Text.RegularExpressions.Regex.Replace(targetFrameworkVersion, @",Version=|,Profile=Profile\d+", @"\");
 
-            var frameworkVersionPath = Path.Combine(programFilesX86, @"Reference Assemblies\Microsoft\Framework\" + frameworkVersion);
+            var frameworkVersionPath = Path.Combine(programFilesX86, (@"Reference Assemblies\Microsoft\Framework\" + frameworkVersion).Replace('\\', Path.DirectorySeparatorChar));
 
             return frameworkVersionPath;
         }

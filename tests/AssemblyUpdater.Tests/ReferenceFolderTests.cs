@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace AssemblyUpdater.Tests
+{
+    /// <summary>
+    /// The sample targets .NETCoreApp, so its references come from a reference folder under the
+    /// program files folder. Each run is a process of its own, so no other test sees its variables.
+    /// </summary>
+    public class ReferenceFolderTests
+    {
+        static string Folder()
+        {
+            return Directory.CreateTempSubdirectory().FullName;
+        }
+
+        static string ProgramFilesWithReferenceFolder()
+        {
+            var programFiles = Folder();
+            var referenceFolder = Path.Combine(programFiles, "Reference Assemblies", "Microsoft", "Framework", ".NETCoreApp", "v10.0");
+            Directory.CreateDirectory(referenceFolder);
+            foreach (var file in Directory.GetFiles(Path.Combine(Updater.Stubs, "ReferenceFolder")))
+                File.Copy(file, Path.Combine(referenceFolder, Path.GetFileName(file)));
+            return programFiles;
+        }
+
+        // A packages folder ("id/version") holding the module that receives the moved type.
+        static string PackagesWithEngineModule()
+        {
+            var packages = Folder();
+            var lib = Directory.CreateDirectory(Path.Combine(packages, "enginemodule", "1.0.0", "lib", "net10.0")).FullName;
+            File.Copy(Path.Combine(Updater.Stubs, "EngineModule.dll"), Path.Combine(lib, "EngineModule.dll"));
+            return packages;
+        }
+
+        static Tuple<int, string> Update(string programFiles, string packages, string feed, params string[] options)
+        {
+            // Only the API assembly on the search path: the module must come from the packages.
+            var api = Folder();
+            File.Copy(Updater.EngineApi, Path.Combine(api, "UnityEngine.dll"));
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            var args = new[] { Path.Combine(Updater.Stubs, "AssemblyUpdater.dll"), "-a", Updater.CopyOfSample(), "--api-version", "2.0", "-s", api };
+            foreach (var arg in args.Concat(options).Concat(new[] { Path.Combine(api, "UnityEngine.dll") }))
+                start.ArgumentList.Add(arg);
+            start.Environment["ProgramFiles"] = programFiles;
+            start.Environment["NUGET_PACKAGES"] = packages;
+            start.Environment["NUGET_STANDIN_FEED"] = feed;
+
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return Tuple.Create(process.ExitCode, output);
+            }
+        }
+
+        [Fact]
+        public void MissingReferenceFolder_Exits65WithTheMessage()
+        {
+            var result = Update(Folder(), Folder(), Folder());
+
+            Assert.Equal(65, result.Item1);
+            Assert.Contains("Assembly reference folder does not exist", result.Item2);
+        }
+
+        [Fact]
+        public void ResolvedPackages_LetTheUpdateFinish()
+        {
+            // The placeholder package is not in the folder: its "_._" asset is skipped.
+            Assert.Equal(0, Update(ProgramFilesWithReferenceFolder(), PackagesWithEngineModule(), Folder()).Item1);
+        }
+
+        [Fact]
+        public void MissingPackages_AreRestoredByNuGetAndTheUpdateFinishes()
+        {
+            var feed = PackagesWithEngineModule();
+            Directory.CreateDirectory(Path.Combine(feed, "placeholder", "1.0.0"));
+            var packages = Folder();
+
+            var result = Update(ProgramFilesWithReferenceFolder(), packages, feed, "--nuget", Path.Combine(Updater.Stubs, "nuget"));
+
+            Assert.Equal(0, result.Item1);
+            Assert.True(File.Exists(Path.Combine(packages, "enginemodule", "1.0.0", "lib", "net10.0", "EngineModule.dll")));
+        }
+
+        [Fact]
+        public void MissingPackages_WithoutNuGet_Exit65()
+        {
+            var result = Update(ProgramFilesWithReferenceFolder(), Folder(), PackagesWithEngineModule());
+
+            Assert.Equal(65, result.Item1);
+            Assert.Contains("could not be resolved", result.Item2);
+        }
+    }
+}
