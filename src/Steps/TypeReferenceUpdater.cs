@@ -286,7 +286,7 @@ namespace AssemblyUpdater.Steps
             var original = type;
             // Walks outward from the type through its declaring types; the first level with a
             // configured source wins.
-            while (type != null)
+            while (type != null && other != null)
             {
                 // SingleOrDefault throws if two configured sources match the same spec, so sources
                 // must not overlap.

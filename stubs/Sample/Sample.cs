@@ -2,6 +2,7 @@
 // uses one obsolete type or member of that API once. It is the input of the README run and of the
 // tests; once updated, each method returns what the member that replaced the obsolete one gives.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Sample
@@ -81,8 +82,28 @@ namespace Sample
             return gameObject.Configure(4, "unused", true);
         }
 
+        public static string GenericClass()
+        {
+            var bag = new Bag<Icon>();
+            bag.items.Add(new Icon());
+            return bag.First().Name;
+        }
+
         private static void OnClicked(object sender, EventArgs args)
         {
+        }
+    }
+
+    // A generic class of the user's own: its parameter is used in a field, a local and a generic argument.
+    public class Bag<T> where T : class
+    {
+        public List<T> items = new List<T>();
+
+        public T First()
+        {
+            foreach (var item in items)
+                return item;
+            return null;
         }
     }
 }

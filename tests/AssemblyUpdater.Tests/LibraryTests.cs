@@ -81,7 +81,7 @@ namespace AssemblyUpdater.Tests
             var context = AssemblyUpdaterContext.From(sample, configuration, new[] { Updater.Stubs }, null);
             new AssemblyUpdaterPipeline().Run(context);
 
-            Assert.Equal(new[] { "EngineModule", "System.Runtime" }, Saved(context.Assembly).AssemblyReferences.Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "EngineModule", "System.Collections", "System.Runtime" }, Saved(context.Assembly).AssemblyReferences.Select(r => r.Name).OrderBy(n => n));
         }
     }
 }
