@@ -74,20 +74,26 @@ namespace AssemblyUpdater.Steps
 
         protected override void Visit(GenericInstanceType genericInstanceType, Context context)
         {
-            for (var i = 0; i < genericInstanceType.GenericArguments.Count; i++)
+            UpdateGenericArguments(genericInstanceType);
+        }
+
+        // The arguments of a generic instance type or method.
+        private void UpdateGenericArguments(IGenericInstance genericInstance)
+        {
+            for (var i = 0; i < genericInstance.GenericArguments.Count; i++)
             {
-                var config = MatchingConfigurationFor(genericInstanceType.GenericArguments[i]);
+                var config = MatchingConfigurationFor(genericInstance.GenericArguments[i]);
                 if (config == null)
                     continue;
 
                 var currentIndex = i;
                 ApplyUpdateIfNotInVerifyMode(() =>
                 {
-                    var oldFullName = genericInstanceType.GenericArguments[currentIndex].FullName;
-                    var genericInstanceStr = genericInstanceType.ToString();
-                    genericInstanceType.GenericArguments[currentIndex] = ApplyTypeReferenceUpdating(config, genericInstanceType.GenericArguments[currentIndex]);
+                    var oldFullName = genericInstance.GenericArguments[currentIndex].FullName;
+                    var genericInstanceStr = genericInstance.ToString();
+                    genericInstance.GenericArguments[currentIndex] = ApplyTypeReferenceUpdating(config, genericInstance.GenericArguments[currentIndex]);
                     updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' as a generic parameter type in '{2}'.", oldFullName,
-                        genericInstanceType.GenericArguments[currentIndex].FullName, genericInstanceStr);
+                        genericInstance.GenericArguments[currentIndex].FullName, genericInstanceStr);
                 }, config.ForceUpdateRound);
             }
         }
@@ -111,10 +117,11 @@ namespace AssemblyUpdater.Steps
 
         protected override void Visit(MethodReference methodReference, Context context)
         {
-            // Generic instance references are left to the base visitor so their element method and
-            // arguments are updated there.
+            // Generic instance references have their arguments updated here and are left to the base
+            // visitor so their element method is updated there.
             if (methodReference.IsGenericInstance && !methodReference.IsDefinition)
             {
+                UpdateGenericArguments((GenericInstanceMethod) methodReference);
                 base.Visit(methodReference, context);
                 return;
             }

@@ -3,6 +3,7 @@
 // tests; once updated, each method returns what the member that replaced the obsolete one gives.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Sample
@@ -87,6 +88,12 @@ namespace Sample
             var bag = new Bag<Icon>();
             bag.items.Add(new Icon());
             return bag.First().Name;
+        }
+
+        public static int GenericMethodArgument()
+        {
+            var icons = new List<Icon> { new Icon(), new Icon() };
+            return icons.Count(icon => icon.Name == "sprite");
         }
 
         private static void OnClicked(object sender, EventArgs args)

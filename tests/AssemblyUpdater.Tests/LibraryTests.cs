@@ -74,6 +74,7 @@ namespace AssemblyUpdater.Tests
                 var uses = module.GetType("Sample.Uses");
                 foreach (var method in uses.Methods.Where(m => m.Name != "AssemblyMove").ToList())
                     uses.Methods.Remove(method);
+                uses.NestedTypes.Clear();
                 module.Write(sample);
             }
 

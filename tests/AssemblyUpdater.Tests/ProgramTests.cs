@@ -95,7 +95,7 @@ namespace AssemblyUpdater.Tests
             var stamp = updated.Module.Assembly.CustomAttributes.Single(a => a.AttributeType.Name == "UnityAPICompatibilityVersionAttribute");
             Assert.Equal("2.0", stamp.ConstructorArguments[0].Value);
             // Only references that some type names stay; the moved type brought the module's.
-            Assert.Equal(new[] { "EngineModule", "System.Collections", "System.Runtime", "UnityEngine" }, updated.Module.AssemblyReferences.Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "EngineModule", "System.Collections", "System.Linq", "System.Runtime", "UnityEngine" }, updated.Module.AssemblyReferences.Select(r => r.Name).OrderBy(n => n));
         }
 
         [Theory]
@@ -114,6 +114,7 @@ namespace AssemblyUpdater.Tests
         [InlineData("TypeChange", "System.Int32 UnityEngine.GameObject::GetCount()", "conv.i8", "3")]
         [InlineData("SignatureChange", "UnityEngine.GameObject::Configure(System.Int32,System.Boolean)", null, "4")]
         [InlineData("GenericClass", "UnityEngine.Sprite::get_Name", null, "sprite")]
+        [InlineData("GenericMethodArgument", "System.Linq.Enumerable::Count<UnityEngine.Sprite>", null, "2")]
         public void Update_RewritesEachObsoleteUseToWhatItsRuleNames(string method, string operand, string followedBy, string result)
         {
             var body = updated.Module.GetType("Sample.Uses").Methods.Single(m => m.Name == method).Body;
