@@ -75,6 +75,8 @@ namespace AssemblyUpdater.Steps
         protected override void Visit(GenericInstanceType genericInstanceType, Context context)
         {
             UpdateGenericArguments(genericInstanceType);
+            // An argument that is itself a generic instance has its own arguments updated there.
+            base.Visit(genericInstanceType, context);
         }
 
         // The arguments of a generic instance type or method.

@@ -96,6 +96,12 @@ namespace Sample
             return icons.Count(icon => icon.Name == "sprite");
         }
 
+        public static int NestedGenericArgument()
+        {
+            var lists = new List<List<Icon>> { new List<Icon> { new Icon() } };
+            return lists[0].Count;
+        }
+
         private static void OnClicked(object sender, EventArgs args)
         {
         }
