@@ -79,12 +79,13 @@ namespace AssemblyUpdater.Steps
             base.Visit(genericInstanceType, context);
         }
 
-        // The arguments of a generic instance type or method.
+        // The arguments of a generic instance type or method; an array is matched on its element
+        // type, as a field's is.
         private void UpdateGenericArguments(IGenericInstance genericInstance)
         {
             for (var i = 0; i < genericInstance.GenericArguments.Count; i++)
             {
-                var config = MatchingConfigurationFor(genericInstance.GenericArguments[i]);
+                var config = MatchingConfigurationFor(genericInstance.GenericArguments[i].GetElementType());
                 if (config == null)
                     continue;
 
@@ -93,7 +94,8 @@ namespace AssemblyUpdater.Steps
                 {
                     var oldFullName = genericInstance.GenericArguments[currentIndex].FullName;
                     var genericInstanceStr = genericInstance.ToString();
-                    genericInstance.GenericArguments[currentIndex] = ApplyTypeReferenceUpdating(config, genericInstance.GenericArguments[currentIndex]);
+                    var argument = genericInstance.GenericArguments[currentIndex];
+                    genericInstance.GenericArguments[currentIndex] = FixArrayTypeIfNeeded(ApplyTypeReferenceUpdating(config, argument), argument);
                     updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' as a generic parameter type in '{2}'.", oldFullName,
                         genericInstance.GenericArguments[currentIndex].FullName, genericInstanceStr);
                 }, config.ForceUpdateRound);

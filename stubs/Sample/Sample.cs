@@ -102,6 +102,12 @@ namespace Sample
             return lists[0].Count;
         }
 
+        public static int ArrayGenericArgument()
+        {
+            var arrays = new List<Icon[]> { new[] { new Icon() } };
+            return arrays[0].Length;
+        }
+
         private static void OnClicked(object sender, EventArgs args)
         {
         }

@@ -116,6 +116,7 @@ namespace AssemblyUpdater.Tests
         [InlineData("GenericClass", "UnityEngine.Sprite::get_Name", null, "sprite")]
         [InlineData("GenericMethodArgument", "System.Linq.Enumerable::Count<UnityEngine.Sprite>", null, "2")]
         [InlineData("NestedGenericArgument", "List`1<UnityEngine.Sprite>>::get_Item", null, "1")]
+        [InlineData("ArrayGenericArgument", "List`1<UnityEngine.Sprite[]>::get_Item", null, "1")]
         public void Update_RewritesEachObsoleteUseToWhatItsRuleNames(string method, string operand, string followedBy, string result)
         {
             var body = updated.Module.GetType("Sample.Uses").Methods.Single(m => m.Name == method).Body;
