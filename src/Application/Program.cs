@@ -69,8 +69,8 @@ namespace AssemblyUpdater.Application
             // A cancelled run leaves the file untouched, including the compatibility stamp.
             if (context.Cancel) return 130;
 
-            // FileMode.Open without truncation, so if the rewritten assembly is shorter than the
-            // original, bytes past its end stay in the file.
+            // FileMode.Open without truncation: Cecil empties the stream before it writes the
+            // image, so no bytes of a longer original stay past its end.
             using (var targetAssembly = File.Open(config.Assembly, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             {
                 // Stamped only after the pipeline succeeds, so the up-to-date check at startup
