@@ -284,8 +284,8 @@ namespace AssemblyUpdater.Core
             }
 
             // Turns the framework name into a folder path:
-            // ".NETPortable,Version=v4.5,Profile=Profile7" becomes ".NETPortable\v4.5\".
-            var frameworkVersion = System.Text.RegularExpressions.Regex.Replace(targetFrameworkVersion, @",Version=|,Profile=Profile\d+", @"\");
+            // ".NETPortable,Version=v4.5,Profile=Profile7" becomes ".NETPortable\v4.5\Profile\Profile7".
+            var frameworkVersion = targetFrameworkVersion.Replace(",Version=", @"\").Replace(",Profile=", @"\Profile\");
 
             var frameworkVersionPath = Path.Combine(programFilesX86, (@"Reference Assemblies\Microsoft\Framework\" + frameworkVersion).Replace('\\', Path.DirectorySeparatorChar));
 
