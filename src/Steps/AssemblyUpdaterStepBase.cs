@@ -35,9 +35,9 @@ namespace AssemblyUpdater.Steps
             if (updateContext.Mode == UpdaterMode.Apply)
             {
                 action();
-                // Set only after the action ran, so a later call with false can clear a request
-                // made by an earlier one.
-                updateContext.RequiresAnotherPass = requiresAnotherPass;
+                // Set only after the action ran; a later call with false leaves a request made by
+                // an earlier one in place.
+                updateContext.RequiresAnotherPass |= requiresAnotherPass;
             }
             else
             {

@@ -21,20 +21,30 @@ namespace AssemblyUpdater.Steps
             // Matching uses ReferenceParserOptions.None, unlike the type change step.
             var config = updateContext.Configuration.MemberReferencesToRemove.SingleOrDefault(c => c.Source.Matches(other));
 
-            if (config == null)
+            // Only a call is removed; any other use, such as a delegate's ldftn, is left as it is.
+            var inst = context.Data as Instruction;
+            if (config == null || inst == null || (inst.OpCode != OpCodes.Call && inst.OpCode != OpCodes.Callvirt))
             {
                 return;
             }
 
             ApplyUpdateIfNotInVerifyMode(() =>
             {
-                var inst = context.Data as Instruction;
                 var methodDefinition = (MethodDefinition)context.Parent.Data;
                 var methodBody = methodDefinition.Body;
                 var ilProcessor = methodBody.GetILProcessor();
 
                 PostProcessors.Add(() =>
                 {
+                    // A call's result is replaced by its type's default, loaded from a new local.
+                    if (methodReference.ReturnType.MetadataType != MetadataType.Void)
+                    {
+                        var resultVar = new VariableDefinition(methodReference.ReturnType);
+                        methodBody.Variables.Add(resultVar);
+                        methodBody.InitLocals = true;
+                        ilProcessor.InsertAfter(inst, Instruction.Create(OpCodes.Ldloc, resultVar));
+                    }
+
                     // Arguments sit on the stack last parameter on top, so locals are stored in
                     // reverse parameter order.
                     foreach (var param in methodReference.Parameters.Reverse())
@@ -53,9 +63,11 @@ namespace AssemblyUpdater.Steps
                     }
                     else
                     {
-                        // Instance calls also pop the receiver; the call is replaced by a store of
-                        // it, which keeps branches that target the call valid.
-                        var thisVar = new VariableDefinition(methodReference.DeclaringType);
+                        // Instance calls also pop the receiver (a managed pointer for a value type);
+                        // the call is replaced by a store of it, which keeps branches that target the
+                        // call valid.
+                        var declaringType = methodReference.DeclaringType;
+                        var thisVar = new VariableDefinition(declaringType.IsValueType ? new ByReferenceType(declaringType) : declaringType);
                         methodBody.Variables.Add(thisVar);
                         var replaced = Instruction.Create(OpCodes.Stloc, thisVar);
                         ilProcessor.Replace(inst, replaced);

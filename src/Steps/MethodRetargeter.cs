@@ -35,16 +35,17 @@ namespace AssemblyUpdater.Steps
                     return;
 
                 var il = methodBody.GetILProcessor();
-                // Parameters are popped last-first, so index 0 holds the last parameter and index
-                // 1 the one before it.
+                // Parameters are popped last-first, so index 0 holds the last parameter and the
+                // last index the first one.
                 var argumentsOnStack = PopArgumentsFromStack(methodReference, inst, il);
                 var callTarget = PopCallTargetReferenceFromStack(methodReference, inst, il);
 
-                // Reloads in the order last-but-one, receiver, last; this assumes exactly two
-                // parameters and indexing fails with fewer.
-                il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentsOnStack[1]));
+                // Reloads the first parameter as the new receiver, then the old receiver, then the
+                // remaining parameters in order.
+                il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentsOnStack.Last()));
                 il.InsertBefore(inst, il.Create(OpCodes.Ldloc, callTarget));
-                il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argumentsOnStack[0]));
+                foreach (var argument in argumentsOnStack.Take(argumentsOnStack.Count - 1).Reverse())
+                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argument));
 
                 // The replacement may live in another module, so it is imported before becoming
                 // the call operand.

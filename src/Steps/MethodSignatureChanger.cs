@@ -21,7 +21,7 @@ namespace AssemblyUpdater.Steps
                 return;
             var ilCall = (Instruction)context.Data;
             if (ilCall.OpCode.Code != Code.Call && ilCall.OpCode.Code != Code.Calli && ilCall.OpCode.Code != Code.Callvirt) return;
-            PostProcessors.Add(() =>
+            ApplyUpdateIfNotInVerifyMode(() => PostProcessors.Add(() =>
             {
                 var newMethodRef = methodReference.Clone();
                 // Removal indices go highest first so earlier removals do not shift the positions
@@ -61,7 +61,7 @@ namespace AssemblyUpdater.Steps
                     throw new Exception(string.Format("Failed to resolve method after removing arguments. Original: {0}, Updated: {1}", methodReference, newMethodRef));
                 }
                 ilCall.Operand = newMethodRef;
-            });
+            }));
         }
     }
 }

@@ -271,6 +271,13 @@ namespace AssemblyUpdater.Steps
                 }
                 newCustomAttr.Properties.Add(prop);
             }
+
+            foreach (var field in customAttribute.Fields)
+            {
+                var newArgument = HandleCustomAttribute(field.Argument, customAttribute, owner);
+                replaced |= newArgument.HasValue;
+                newCustomAttr.Fields.Add(newArgument.HasValue ? new CustomAttributeNamedArgument(field.Name, newArgument.Value) : field);
+            }
             // Swaps attributes only after visiting, and only when at least one argument changed.
             if (replaced)
             {
@@ -299,9 +306,9 @@ namespace AssemblyUpdater.Steps
             }
 
             var updatedTypeReference = UpdatedTypeReferenceFor(typeRef, config);
-            // The new argument is typed as TypedReference with the moved type reference as its
-            // value.
-            var newArgument = new CustomAttributeArgument(updateContext.Assembly.MainModule.TypeSystem.TypedReference, updatedTypeReference);
+            // The new argument keeps the argument's type (System.Type) with the moved type reference
+            // as its value.
+            var newArgument = new CustomAttributeArgument(argument.Type, updatedTypeReference);
             updateContext.Listener.Log(APIUpdater.Framework.Log.LogLevel.Info, "Type reference '{0}' replaced with '{1}' in custom attribute '{2}' applied to '{3}'.", typeRef.FullName, updatedTypeReference.FullName, customAttribute.AttributeType.FullName, appliedTo);
             return newArgument;
         }

@@ -25,9 +25,12 @@ namespace AssemblyUpdater.Steps
             var updateConfig = MatchingConfigurationFor(typeDefinition.BaseType);
             if (updateConfig != null)
             {
-                var oldFullName = typeDefinition.BaseType.FullName;
-                typeDefinition.BaseType = ApplyTypeReferenceUpdating(updateConfig, typeDefinition.BaseType);
-                updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' as base type of '{2}'.", oldFullName, typeDefinition.BaseType.FullName, typeDefinition.FullName);
+                ApplyUpdateIfNotInVerifyMode(() =>
+                {
+                    var oldFullName = typeDefinition.BaseType.FullName;
+                    typeDefinition.BaseType = ApplyTypeReferenceUpdating(updateConfig, typeDefinition.BaseType);
+                    updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' as base type of '{2}'.", oldFullName, typeDefinition.BaseType.FullName, typeDefinition.FullName);
+                }, updateConfig.ForceUpdateRound);
             }
             base.Visit(typeDefinition, context);
         }
@@ -338,11 +341,11 @@ namespace AssemblyUpdater.Steps
 
         /// <summary>
         /// Only single array wrapping is restored; the match was made on the element type, so the
-        /// replacement must be re-wrapped.
+        /// replacement must be re-wrapped, unless it is the original kept for an unresolved target.
         /// </summary>
         private TypeReference FixArrayTypeIfNeeded(TypeReference updatedType, TypeReference originalType)
         {
-            return !originalType.IsArray ? updatedType : updatedType.MakeArrayType();
+            return !originalType.IsArray || updatedType == originalType ? updatedType : updatedType.MakeArrayType();
         }
     }
 }

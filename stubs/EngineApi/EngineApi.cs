@@ -108,8 +108,8 @@ namespace UnityEngine
         }
 
         // Method retarget: becomes a method of the first parameter's type.
-        [Obsolete("The holder attaches -> UnityEngine.Holder.Attach(UnityEngine.GameObject, System.Int32)")]
-        public int AttachTo(Holder holder, int slot)
+        [Obsolete("The holder attaches -> UnityEngine.Holder.Attach(UnityEngine.GameObject, System.Int32, System.Int32)")]
+        public int AttachTo(Holder holder, int slot, int count)
         {
             throw Gone.Member();
         }
@@ -175,9 +175,19 @@ namespace UnityEngine
 
     public class Holder
     {
-        public int Attach(GameObject gameObject, int slot)
+        public int Attach(GameObject gameObject, int slot, int count)
         {
-            return slot + 10;
+            return slot * 10 + count;
+        }
+    }
+
+    public struct Vector
+    {
+        // Removed member of a value type with a result: calls to it are dropped.
+        [Obsolete("No longer needed -> *")]
+        public int Normalize()
+        {
+            throw Gone.Member();
         }
     }
 

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Sample
@@ -54,7 +55,7 @@ namespace Sample
 
         public static int Retarget(GameObject gameObject)
         {
-            return gameObject.AttachTo(new Holder(), 2);
+            return gameObject.AttachTo(new Holder(), 2, 3);
         }
 
         public static Rigidbody PropertyGetToGenericMethod(GameObject gameObject)
@@ -71,6 +72,18 @@ namespace Sample
         {
             gameObject.Flush();
             return 1;
+        }
+
+        public static int RemovalWithResult()
+        {
+            return new Vector().Normalize();
+        }
+
+        // Not a call: left as it is.
+        public static bool RemovalAsDelegate(GameObject gameObject)
+        {
+            Action flush = gameObject.Flush;
+            return flush != null;
         }
 
         public static long TypeChange(GameObject gameObject)
@@ -108,9 +121,29 @@ namespace Sample
             return arrays[0].Length;
         }
 
+        [NamesType(Type = typeof(Collider), Note = "moved")]
+        public static string AttributeArgument()
+        {
+            var attribute = typeof(Uses).GetMethod("AttributeArgument").GetCustomAttribute<NamesTypeAttribute>();
+            return attribute.Type.FullName + " " + attribute.Note;
+        }
+
         private static void OnClicked(object sender, EventArgs args)
         {
         }
+    }
+
+    // A type of the user's own that derives from the replaced type.
+    public class CustomIcon : Icon
+    {
+    }
+
+    // An attribute of the user's own that names a type.
+    public class NamesTypeAttribute : Attribute
+    {
+        public Type Type { get; set; }
+
+        public string Note;
     }
 
     // A generic class of the user's own: its parameter is used in a field, a local and a generic argument.

@@ -135,7 +135,7 @@ namespace AssemblyUpdater.Tests
             Assert.Equal(new[] { "System.String" }, stringBased.Source.ParameterTypes);
             Assert.Equal("AddComponent", stringBased.Target.MemberName);
 
-            Assert.Equal("Flush", provider.MemberReferencesToRemove.Single().Source.MemberName);
+            Assert.Equal(new[] { "Flush", "Normalize" }, provider.MemberReferencesToRemove.Select(c => c.Source.MemberName).OrderBy(n => n));
 
             var typeChange = provider.ImplicitlyConvertibleMemberTypesToChange.Single();
             Assert.Equal("System.Int64", typeChange.Source.ElementType.FullyQualifiedName);

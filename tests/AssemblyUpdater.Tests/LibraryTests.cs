@@ -65,19 +65,52 @@ namespace AssemblyUpdater.Tests
         }
 
         [Fact]
+        public void VerifyRun_LeavesABaseTypeToReplaceAsItWas()
+        {
+            var configuration = new[] { Updater.EngineApi }.ComputeConfigurationProvider(DefaultConfiguration.Provider);
+            var context = AssemblyUpdaterContext.From(Updater.CopyOfSample(), configuration, new[] { Updater.Stubs }, null, UpdaterMode.Verify);
+            var pipeline = new AssemblyUpdaterPipeline();
+            pipeline.Reset();
+            pipeline.Add(new TypeReferenceUpdater());
+
+            pipeline.Run(context);
+
+            Assert.True(context.RequireUpdate);
+            Assert.Equal("UnityEngine.Icon", context.Assembly.MainModule.GetType("Sample.CustomIcon").BaseType.FullName);
+        }
+
+        // Asks for another round in its first round only.
+        class AsksForAnotherRound : AssemblyUpdaterStepBase
+        {
+            public int Rounds;
+
+            public override void Apply(AssemblyUpdaterContext context)
+            {
+                updateContext = context;
+                Rounds++;
+                ApplyUpdateIfNotInVerifyMode(() => { }, Rounds == 1);
+            }
+        }
+
+        [Fact]
+        public void RequestForAnotherRound_StandsWhenALaterStepUpdatesWithoutOne()
+        {
+            var configuration = new[] { Updater.EngineApi }.ComputeConfigurationProvider(DefaultConfiguration.Provider);
+            var step = new AsksForAnotherRound();
+            var pipeline = new AssemblyUpdaterPipeline();
+            pipeline.Reset();
+            pipeline.Add(step);
+            pipeline.Add(new MemberReferenceReplacer());
+
+            pipeline.Run(AssemblyUpdaterContext.From(Updater.CopyOfSample(), configuration, new[] { Updater.Stubs }, null));
+
+            Assert.Equal(2, step.Rounds);
+        }
+
+        [Fact]
         public void MoveToAnotherAssembly_DropsTheReferenceThatNoTypeNamesAnyMore()
         {
-            // A copy of the sample that uses the API only through the type that moves.
-            var sample = Updater.CopyOfSample();
-            using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(sample))))
-            {
-                var uses = module.GetType("Sample.Uses");
-                foreach (var method in uses.Methods.Where(m => m.Name != "AssemblyMove").ToList())
-                    uses.Methods.Remove(method);
-                uses.NestedTypes.Clear();
-                module.Write(sample);
-            }
-
+            var sample = Updater.CopyOfSampleUsingOnly("AssemblyMove");
             var configuration = new[] { Updater.EngineApi }.ComputeConfigurationProvider(DefaultConfiguration.Provider);
             var context = AssemblyUpdaterContext.From(sample, configuration, new[] { Updater.Stubs }, null);
             new AssemblyUpdaterPipeline().Run(context);

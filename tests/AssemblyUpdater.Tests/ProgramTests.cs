@@ -29,6 +29,22 @@ namespace AssemblyUpdater.Tests
             return Path.Combine(folder, "Sample.dll");
         }
 
+        // A copy of the sample that uses the API only in the one method of Uses that it keeps.
+        public static string CopyOfSampleUsingOnly(string method)
+        {
+            var sample = CopyOfSample();
+            using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(sample))))
+            {
+                var uses = module.GetType("Sample.Uses");
+                foreach (var other in uses.Methods.Where(m => m.Name != method).ToList())
+                    uses.Methods.Remove(other);
+                uses.NestedTypes.Clear();
+                module.Types.Remove(module.GetType("Sample.CustomIcon"));
+                module.Write(sample);
+            }
+            return sample;
+        }
+
         public static Tuple<int, string, string> Run(params string[] args)
         {
             var output = new StringWriter();
@@ -107,16 +123,18 @@ namespace AssemblyUpdater.Tests
         [InlineData("FieldRename", "UnityEngine.GameObject::extent", null, "7")]
         [InlineData("EventRename", "UnityEngine.GameObject::add_Pressed", null, "True")]
         [InlineData("InstanceToExtension", "UnityEngine.GameObjectExtensions::Resize(UnityEngine.GameObject,System.Single)", null, "3")]
-        [InlineData("Retarget", "UnityEngine.Holder::Attach(UnityEngine.GameObject,System.Int32)", null, "12")]
+        [InlineData("Retarget", "UnityEngine.Holder::Attach(UnityEngine.GameObject,System.Int32,System.Int32)", null, "23")]
         [InlineData("PropertyGetToGenericMethod", "UnityEngine.GameObject::GetComponent<UnityEngine.Rigidbody>()", null, "UnityEngine.Rigidbody")]
         [InlineData("StringToGenericMethod", "UnityEngine.GameObject::AddComponent<UnityEngine.Rigidbody>()", null, "UnityEngine.Rigidbody")]
         [InlineData("Removal", null, null, "1")]
+        [InlineData("RemovalWithResult", null, null, "0")]
         [InlineData("TypeChange", "System.Int32 UnityEngine.GameObject::GetCount()", "conv.i8", "3")]
         [InlineData("SignatureChange", "UnityEngine.GameObject::Configure(System.Int32,System.Boolean)", null, "4")]
         [InlineData("GenericClass", "UnityEngine.Sprite::get_Name", null, "sprite")]
         [InlineData("GenericMethodArgument", "System.Linq.Enumerable::Count<UnityEngine.Sprite>", null, "2")]
         [InlineData("NestedGenericArgument", "List`1<UnityEngine.Sprite>>::get_Item", null, "1")]
         [InlineData("ArrayGenericArgument", "List`1<UnityEngine.Sprite[]>::get_Item", null, "1")]
+        [InlineData("AttributeArgument", null, null, "UnityEngine.Physics.Collider moved")]
         public void Update_RewritesEachObsoleteUseToWhatItsRuleNames(string method, string operand, string followedBy, string result)
         {
             var body = updated.Module.GetType("Sample.Uses").Methods.Single(m => m.Name == method).Body;
@@ -132,6 +150,14 @@ namespace AssemblyUpdater.Tests
             var run = updated.Assembly.GetType("Sample.Uses").GetMethod(method);
             var value = run.Invoke(null, run.GetParameters().Length == 0 ? null : new[] { Activator.CreateInstance(gameObject) });
             Assert.Equal(result, Convert.ToString(value, CultureInfo.InvariantCulture));
+        }
+
+        [Fact]
+        public void Update_LeavesAUseOfARemovedMemberThatIsNotACall()
+        {
+            var gameObject = updated.Context.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.GameObject");
+            var run = updated.Assembly.GetType("Sample.Uses").GetMethod("RemovalAsDelegate");
+            Assert.Equal(true, run.Invoke(null, new[] { Activator.CreateInstance(gameObject) }));
         }
 
         [Fact]
@@ -161,6 +187,8 @@ namespace AssemblyUpdater.Tests
 
             Assert.Equal(2, Updater.Update(sample, null, null, "--check-update-required").Item1);
             Assert.Equal(before, File.ReadAllBytes(sample));
+            // Signature changes come from the last step, once the others found nothing.
+            Assert.Equal(2, Updater.Update(Updater.CopyOfSampleUsingOnly("SignatureChange"), null, null, "--check-update-required").Item1);
         }
 
         [Fact]
@@ -172,24 +200,47 @@ namespace AssemblyUpdater.Tests
             Assert.Contains("Required option 'a, assembly' is missing", result.Item2);
         }
 
-        [Fact]
-        public void RuleWhoseTargetCannotBeResolved_Exits130AndLeavesTheFileAsItWas()
+        // A folder with the module and a copy of the API in which the type or member declares the rule given.
+        static string ApiWithRule(string type, string member, string rule)
         {
             var api = Directory.CreateTempSubdirectory().FullName;
             File.Copy(Path.Combine(Updater.Stubs, "EngineModule.dll"), Path.Combine(api, "EngineModule.dll"));
             using (var engine = AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(Updater.EngineApi))))
             {
-                var refresh = engine.MainModule.GetType("UnityEngine.GameObject").Methods.Single(m => m.Name == "Refresh");
-                var obsolete = refresh.CustomAttributes.Single(a => a.AttributeType.Name == "ObsoleteAttribute");
-                obsolete.ConstructorArguments[0] = new CustomAttributeArgument(engine.MainModule.TypeSystem.String, "-> UnityEngine.Missing.Redraw");
+                var owner = engine.MainModule.GetType(type);
+                var attributes = member == null ? owner.CustomAttributes : owner.Methods.Single(m => m.Name == member).CustomAttributes;
+                var obsolete = attributes.Single(a => a.AttributeType.Name == "ObsoleteAttribute");
+                obsolete.ConstructorArguments[0] = new CustomAttributeArgument(engine.MainModule.TypeSystem.String, rule);
                 engine.Write(Path.Combine(api, "UnityEngine.dll"));
             }
+            return api;
+        }
 
+        [Fact]
+        public void RuleWhoseTargetCannotBeResolved_Exits130AndLeavesTheFileAsItWas()
+        {
+            var api = ApiWithRule("UnityEngine.GameObject", "Refresh", "-> UnityEngine.Missing.Redraw");
             var sample = Updater.CopyOfSample();
             var before = File.ReadAllBytes(sample);
 
             Assert.Equal(130, Updater.Update(sample, api, Path.Combine(api, "UnityEngine.dll")).Item1);
             Assert.Equal(before, File.ReadAllBytes(sample));
+        }
+
+        [Fact]
+        public void TypeRuleWhoseTargetCannotBeResolved_LeavesArraysOfTheTypeAsTheyWere()
+        {
+            var api = ApiWithRule("UnityEngine.Icon", null, "-> UnityEngine.Missing");
+            var sample = Updater.CopyOfSample();
+
+            Updater.Update(sample, api, Path.Combine(api, "UnityEngine.dll"));
+
+            using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(sample))))
+            {
+                var operands = module.GetType("Sample.Uses").Methods.Single(m => m.Name == "ArrayGenericArgument").Body.Instructions.Select(i => Convert.ToString(i.Operand));
+                Assert.Contains(operands, o => o.Contains("List`1<UnityEngine.Icon[]>"));
+                Assert.DoesNotContain(operands, o => o.Contains("[][]"));
+            }
         }
 
         [Fact]
