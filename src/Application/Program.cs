@@ -28,7 +28,7 @@ namespace AssemblyUpdater.Application
                 var config = ParseCommandLine(args);
                 if (config == null)
                 {
-                    return 129;
+                    return ReturnValues.InvalidCommandLine;
                 }
 
                 var logger = ConsoleListener();
@@ -36,7 +36,7 @@ namespace AssemblyUpdater.Application
 
                 // Runs before any context is built, so an assembly already carrying the exact
                 // version string is never opened for writing or resolved against packages.
-                if (AssemblyIsUpToDate(config.Assembly, config.APIVersion, logger)) return 1;
+                if (AssemblyIsUpToDate(config.Assembly, config.APIVersion, logger)) return ReturnValues.UpToDate;
 
                 // Check mode only reports; nothing is written to disk on that path.
                 return config.CheckUpdateRequired ? CheckForObsoleteAPIUsage(config, logger) : UpdateAssembly(config, logger);
@@ -46,12 +46,12 @@ namespace AssemblyUpdater.Application
                 // Written to standard output, unlike the unexpected-error path that writes to
                 // standard error.
                 Console.WriteLine("Failed to update assembly '{0}': {1}.", e.AssemblyDefinition.MainModule.FileName, e.Reason);
-                return 65;
+                return ReturnValues.CannotUpdateDueToUnresolvableReferences;
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine(e);
-                return 131;
+                return ReturnValues.InternalError;
             }
         }
 
@@ -67,7 +67,7 @@ namespace AssemblyUpdater.Application
             updater.Run(context);
 
             // A cancelled run leaves the file untouched, including the compatibility stamp.
-            if (context.Cancel) return 130;
+            if (context.Cancel) return ReturnValues.OperationCancelled;
 
             // FileMode.Open without truncation: Cecil empties the stream before it writes the
             // image, so no bytes of a longer original stay past its end.
@@ -78,7 +78,7 @@ namespace AssemblyUpdater.Application
                 AddAPICompatibilityVersionAttribute(context, config.APIVersion);
                 context.Assembly.Write(targetAssembly);
             }
-            return 0;
+            return ReturnValues.Success;
         }
 
         private static IConfigurationProvider ConfigurationProviderFrom(IEnumerable<string> configurationAssemblies)
@@ -107,7 +107,7 @@ namespace AssemblyUpdater.Application
 
             // Windows Runtime assemblies are always reported as not needing an update.
             if (context.Assembly.Name.IsWindowsRuntime)
-                return 0;
+                return ReturnValues.Success;
 
             var updaterAvailableAssemblies = ReferencedAssembliesWithUpdatedAPIs(context.Assembly, config.ConfigurationProviders);
              
@@ -116,7 +116,7 @@ namespace AssemblyUpdater.Application
             if (updaterAvailableAssemblies.Count == 0)
             {
                 context.Listener.Log(LogLevel.Debug, "Assembly {0} does not reference any assemblies with updated API", config.Assembly);
-                return 0;
+                return ReturnValues.Success;
             }
 
             context.Configuration = ConfigurationProviderFrom(updaterAvailableAssemblies);
@@ -124,7 +124,7 @@ namespace AssemblyUpdater.Application
             var updater = new AssemblyUpdaterPipeline();
             updater.Run(context);
 
-            return context.RequireUpdate ? 2 : 0;
+            return context.RequireUpdate ? ReturnValues.RequiresUpdate : ReturnValues.Success;
         }
 
         /// <summary>
