@@ -33,7 +33,7 @@ namespace AssemblyUpdater.Steps
                 }
                 var methodBody = ((MethodDefinition)context.Parent.Data).Body;
                 var il = methodBody.GetILProcessor();
-                var removed = new List<VariableDefinition>();
+                var kept = new List<VariableDefinition>();
                 // Stores every argument into a fresh local, last parameter first, because that is
                 // the order they come off the stack.
                 for (var i = methodReference.Parameters.Count-1; i >= 0; i--)
@@ -45,11 +45,11 @@ namespace AssemblyUpdater.Steps
                     // removal matches only once.
                     if (!removalsOrdered.Remove(i))
                     {
-                        removed.Add(varDef);
+                        kept.Add(varDef);
                     }
                 }
                 // Reversed to push the kept arguments back in their original left-to-right order.
-                foreach (var varDef in removed.AsEnumerable().Reverse())
+                foreach (var varDef in kept.AsEnumerable().Reverse())
                 {
                     il.InsertBefore(ilCall, il.Create(OpCodes.Ldloc, varDef));
                 }
