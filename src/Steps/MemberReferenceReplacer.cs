@@ -122,10 +122,10 @@ namespace AssemblyUpdater.Steps
 
             if (resolvedType != null)
             {
-                var replacmentConfig = MemberReferenceReplacementForProperty(methodReference, resolvedType)
-                                       ?? MemberReferenceReplacementForEvent(methodReference, resolvedType);
-                if (replacmentConfig != null)
-                    return replacmentConfig;
+                var replacementConfig = MemberReferenceReplacementForProperty(methodReference, resolvedType)
+                                        ?? MemberReferenceReplacementForEvent(methodReference, resolvedType);
+                if (replacementConfig != null)
+                    return replacementConfig;
             }
             else
             {
@@ -173,14 +173,14 @@ namespace AssemblyUpdater.Steps
 
         MemberReferenceReplacementConfig MemberReferenceReplacementForEvent(MethodReference method, TypeDefinition resolvedType)
         {
-            var property = resolvedType.Events.FirstOrDefault(p =>
-                (p.AddMethod != null && p.AddMethod.Name == method.Name)
-                || (p.RemoveMethod != null && p.RemoveMethod.Name == method.Name));
-            if (property == null)
+            var eventDefinition = resolvedType.Events.FirstOrDefault(e =>
+                (e.AddMethod != null && e.AddMethod.Name == method.Name)
+                || (e.RemoveMethod != null && e.RemoveMethod.Name == method.Name));
+            if (eventDefinition == null)
                 return null;
 
-            var eventSpec = new MemberReferenceSpec(method.DeclaringType.AsReferenceSpec(), property.Name,
-                property.EventType.AsReferenceSpec(), false);
+            var eventSpec = new MemberReferenceSpec(method.DeclaringType.AsReferenceSpec(), eventDefinition.Name,
+                eventDefinition.EventType.AsReferenceSpec(), false);
 
             return ConfiguredUpdates.Where(c => !c.Source.IsMethod).SingleOrDefault(c => c.Source.Matches(eventSpec));
         }
@@ -224,22 +224,22 @@ namespace AssemblyUpdater.Steps
             });
         }
 
-        TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference tbr)
+        TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference typeReference)
         {
             // Windows Runtime references are not resolved at all; they are treated as unresolvable
             // without a warning.
-            var scope = tbr.Scope as AssemblyNameReference;
+            var scope = typeReference.Scope as AssemblyNameReference;
             if (scope?.IsWindowsRuntime == true)
                 return null;
 
             try
             {
-                return tbr.Resolve();
+                return typeReference.Resolve();
             }
             catch (AssemblyResolutionException)
             {
                 // scope is null here when the reference's scope is not an AssemblyNameReference.
-                updateContext.Listener.Log(LogLevel.Warning, "Failed to resolve assembly {0} when resolving type {1}.", scope.FullName, tbr.FullName);
+                updateContext.Listener.Log(LogLevel.Warning, "Failed to resolve assembly {0} when resolving type {1}.", scope.FullName, typeReference.FullName);
                 return null;
             }
         }
@@ -366,10 +366,10 @@ namespace AssemblyUpdater.Steps
 
         private TypeReference ResolvePossibleMappedType(TypeReference typeReference, TypeDefinition scope)
         {
-            var tbf = typeReference.AsReferenceSpec();
+            var typeSpec = typeReference.AsReferenceSpec();
             // Applies configured type renames to parameter and return types; an array source maps
             // to an array of the mapped target type.
-            var mapping = updateContext.Configuration.TypesToReplace.FirstOrDefault(c => c.Source.Matches(tbf));
+            var mapping = updateContext.Configuration.TypesToReplace.FirstOrDefault(c => c.Source.Matches(typeSpec));
             if (mapping == null) return typeReference;
 
             var targetType = mapping.Target;
