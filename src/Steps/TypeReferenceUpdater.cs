@@ -138,10 +138,9 @@ namespace AssemblyUpdater.Steps
             var returnTypeConfig = MatchingConfigurationFor(methodReference.ReturnType);
             if (returnTypeConfig != null)
             {
-                var localConfig = returnTypeConfig;
                 ApplyUpdateIfNotInVerifyMode(() =>
                 {
-                    var newReturnType = ApplyTypeReferenceUpdating(localConfig, methodReference.ReturnType);
+                    var newReturnType = ApplyTypeReferenceUpdating(returnTypeConfig, methodReference.ReturnType);
                     updateContext.Listener.Log(LogLevel.Info, "Type reference '{0}' replaced with '{1}' as return type of '{2}' in '{3}'.", methodReference.ReturnType.FullName,
                         newReturnType.FullName, methodReference, context.ReferenceSiteDetails());
                     methodReference.ReturnType = newReturnType;
@@ -267,10 +266,9 @@ namespace AssemblyUpdater.Steps
 
         private TypeReference ApplyTypeReferenceUpdating(TypeReferenceUpdateConfig config, TypeReference typeReference)
         {
-            var updateConfig = config.Target;
             // The new reference is scoped from the target config and the original scope, so it
             // resolves against the right assembly.
-            var scope = ResolveResolvingScope(updateConfig, typeReference.Scope);
+            var scope = ResolveResolvingScope(config.Target, typeReference.Scope);
             var newReferenceType = config.Target.AsTypeReference(typeReference.Module, scope);
             var resolvedType = newReferenceType.Resolve();
 
