@@ -215,18 +215,18 @@ namespace AssemblyUpdater.Steps
             return false;
         }
 
-        private bool HandleReferenceInMethodReference(TypeReference originalReferenceType, TypeReference updatedTypeReference, Context context)
+        private bool HandleReferenceInMethodReference(TypeReference originalTypeReference, TypeReference updatedTypeReference, Context context)
         {
             var methodRef = context.Data as MethodReference;
             if (methodRef == null)
                 return false;
-            if (methodRef.DeclaringType.MetadataToken == originalReferenceType.MetadataToken)
+            if (methodRef.DeclaringType.MetadataToken == originalTypeReference.MetadataToken)
             {
-                updateContext.Listener.Log(APIUpdater.Framework.Log.LogLevel.Info, "Type reference '{0}' replaced with '{1}' as the declaring type of method '{2}'.", originalReferenceType.FullName, updatedTypeReference.FullName, methodRef.FullName);
+                updateContext.Listener.Log(APIUpdater.Framework.Log.LogLevel.Info, "Type reference '{0}' replaced with '{1}' as the declaring type of method '{2}'.", originalTypeReference.FullName, updatedTypeReference.FullName, methodRef.FullName);
                 methodRef.DeclaringType = updatedTypeReference;
             }
             // Handles a moved type used as a generic argument of a generic method instance.
-            HandleReferenceInGenericInstance(originalReferenceType, updatedTypeReference, methodRef);
+            HandleReferenceInGenericInstance(originalTypeReference, updatedTypeReference, methodRef);
             return true;
         }
 
