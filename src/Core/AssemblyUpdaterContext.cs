@@ -76,11 +76,10 @@ namespace AssemblyUpdater.Core
 
             // The same target is forced on a passed configuration as on the one Program builds.
             if (configuration != null) configuration.Target = APIUpdaterType.StandaloneApplication;
-            var context = new AssemblyUpdaterContext(ReadAssembly(assemblyPath, effectiveListener, access, nugetPath, assemblySearchPaths), mode, effectiveListener)
+            return new AssemblyUpdaterContext(ReadAssembly(assemblyPath, effectiveListener, access, nugetPath, assemblySearchPaths), mode, effectiveListener)
             {
                 AssemblyPath = assemblyPath, Configuration = configuration, SearchPaths = assemblySearchPaths
             };
-            return context;
         }
 
         /// <summary>
