@@ -96,9 +96,9 @@ namespace AssemblyUpdater.Core
             }
 
             // Post-processing runs only after every step has been applied in the round.
-            foreach (var pss in Steps.OfType<IPostProcessAssemblyUpdaterStep>())
+            foreach (var postProcessStep in Steps.OfType<IPostProcessAssemblyUpdaterStep>())
             {
-                pss.PostProcess();
+                postProcessStep.PostProcess();
             }
         }
 
