@@ -11,8 +11,8 @@ using Unity.Cecil.Visitor;
 namespace AssemblyUpdater.Steps
 {
     /// <summary>
-    /// Redirects a configured instance call to a static replacement, turning the receiver into an
-    /// explicit argument.
+    /// Redirects a configured instance call to an instance method of its first argument, which
+    /// takes the old receiver as its first argument.
     /// </summary>
     public class MethodRetargeter : MemberReferenceReplacer
     {
@@ -29,8 +29,8 @@ namespace AssemblyUpdater.Steps
             {
                 var methodBody = MethodBodyFrom(context);
                 var methodDefinition = replacement.Resolve();
-                // Only instance-to-static redirects change the stack layout; otherwise the operand
-                // is left untouched.
+                // Only an instance call retargeted to an instance method is rewritten; otherwise the
+                // operand is left untouched.
                 if (!methodReference.HasThis || methodDefinition.IsStatic)
                     return;
 
